@@ -17,7 +17,7 @@ namespace CustomFileProvider.AccessSample1
 		{
 			Editor1.Setting["CuteEditorFileStorageType"] = typeof(AccessFileStorage).AssemblyQualifiedName;
 			Editor1.Setting["AccessFile"] = Server.MapPath("access.mdb");
-			Editor1.Setting["DownFile"] = this.ResolveUrl("DownFile.Aspx") ;
+			Editor1.Setting["DownFile"] = this.ResolveUrl("DownFile.aspx") ;
 			Editor1.SetSecurityGalleryPath("/");
 		}
 
