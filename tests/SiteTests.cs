@@ -170,5 +170,38 @@ namespace CustomFileProvider.Tests
 			Assert.Equal(HttpStatusCode.InternalServerError, Fails("text", root + "/../x"));
 			Assert.Equal("", Call("dirs", root));
 		}
+
+		[Fact]
+		public void CopyAFolderAndAFile()
+		{
+			Call("mkdir", root, "&name=s");
+			Call("mkdir", root + "/s", "&name=sub");
+			Call("mkdir", root, "&name=d");
+			Upload(root + "/s", "a.txt", "A");
+			Upload(root + "/s/sub", "b.txt", "B");
+			Assert.Equal(root + "/d/s", Call("copydir", root + "/s", "&target=" + root + "/d"));
+			Assert.Equal(root + "/d/a.txt", Call("copy", root + "/s/a.txt", "&target=" + root + "/d"));
+			Assert.Equal(HttpStatusCode.InternalServerError, Fails("copy", root + "/s/a.txt", "&target=" + root + "/none"));
+
+			foreach( string dir in new[] { root + "/s", root + "/d/s" } )
+			{
+				Assert.Equal(dir + "/sub 1\n", Call("dirs", dir));
+				Assert.Equal("A", Get(Files(Call("files", dir))[0][2]));
+				Assert.Equal("B", Get(Files(Call("files", dir + "/sub"))[0][2]));
+			}
+			Assert.Equal("A", Get(Files(Call("files", root + "/d"))[0][2]));
+		}
+
+		[Fact]
+		public void FolderSize()
+		{
+			Call("mkdir", root, "&name=sub");
+			Assert.Equal("0", Call("size", root));
+			double before = double.Parse(Call("size", "/"));
+			Upload(root, "a.txt", "abc");
+			Upload(root + "/sub", "b.txt", "abcde");
+			Assert.Equal("8", Call("size", root));
+			Assert.Equal(before + 8, double.Parse(Call("size", "/")));
+		}
 	}
 }

@@ -372,18 +372,21 @@ namespace CustomFileProvider.AccessSample1
 		{
 			dirpath = CalcPath(VirtualRoot,dirpath);
 			targetdir = CalcPath(VirtualRoot,targetdir);
+			string fileName = Path.Combine(targetdir,Path.GetFileName(dirpath)).Replace("\\","/");
 		
 			using( EnterQuery() )
 			{
-				throw new NotImplementedException();
+				ExecuteNonQuery("insert into fsitems (path,isdir,parentpath) values ({0},1,{1})",fileName,targetdir);
+				ExecuteNonQuery("insert into fsitems (path,isdir,parentpath,createdt,filename,filesize,filedata) select {0}+right(path,len(path)-{2}),isdir,{0}+right(parentpath,len(parentpath)-{2}),createdt,filename,filesize,filedata from fsitems where path like {1}+'/%'", fileName,dirpath,dirpath.Length);
 			}
+			return fileName;
 		}
 	
 		public override string CopyFile(string filepath,string targetdir)
 		{
 			using( EnterQuery() )
 			{
-				throw new NotImplementedException();
+				return CreateFile(targetdir,GetFileName(filepath),GetFileData(filepath));
 			}
 		}
 		
@@ -609,7 +612,16 @@ namespace CustomFileProvider.AccessSample1
 		
 		public override double GetDirectorySize(string dirpath)
 		{
-			return 0;
+			dirpath = CalcPath(VirtualRoot,dirpath);
+
+			using( EnterQuery() )
+			{
+				using( OleDbDataReader dr = ExecuteReader("select sum(filesize) from fsitems where isdir=false and path like {0}",dirpath.TrimEnd('/')+"/%") )
+				{
+					dr.Read();
+					return dr[0] is DBNull ? 0 : Convert.ToDouble(dr[0]);
+				}
+			}
 		}
 	}
 }
