@@ -40,6 +40,8 @@ namespace CustomFileProvider.AccessSample1
 			}
 			
 			Response.ClearHeaders();
+			Response.ContentType = MimeMapping.GetMimeMapping(filename);
+			Response.AddHeader("Content-Disposition","inline; filename*=UTF-8''"+Uri.EscapeDataString(filename));
 			Response.AddHeader("Content-Length",filesize.ToString());
 			Response.BinaryWrite( filedata );
 			Response.End();
