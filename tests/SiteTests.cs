@@ -91,10 +91,10 @@ namespace CustomFileProvider.Tests
 			Assert.Single(files);
 			Assert.Equal(new[] { root + "/a.txt", "5" }, files[0].Take(2));
 			Assert.Equal(files[0][2], Call("url", root + "/a.txt"));
-			Assert.Equal("three", Get(files[0][2]));
-			HttpContent content = client.GetAsync(Site + files[0][2]).Result.Content;
-			Assert.Equal("text/plain", content.Headers.ContentType.MediaType);
-			Assert.Equal("a.txt", content.Headers.ContentDisposition.FileNameStar);
+			HttpResponseMessage download = client.GetAsync(Site + files[0][2]).Result;
+			Assert.Equal("three", Read(download));
+			Assert.Equal("text/plain", download.Content.Headers.ContentType.MediaType);
+			Assert.Equal("a.txt", download.Content.Headers.ContentDisposition.FileNameStar);
 		}
 
 		[Fact]
