@@ -292,14 +292,14 @@ namespace CustomFileProvider.AccessSample1
 
 			// calc new path			
 			string dir = GetFileDirectory(dirpath)	;		
-			string avartarPath = Path.Combine(dir,name).Replace("\\","/");
+			string newpath = Path.Combine(dir,name).Replace("\\","/");
 			
 			using( EnterQuery() )
 			{
-				ExecuteNonQuery("update fsitems set path={0} where path={1}", avartarPath,dirpath);
-				ExecuteNonQuery("update fsitems set path={0}+right(path,len(path)-{2}) , parentpath={0}+right(parentpath,len(parentpath)-{2}) where path like {1}+'/%'", avartarPath,dirpath,dirpath.Length);
+				ExecuteNonQuery("update fsitems set path={0} where path={1}", newpath,dirpath);
+				ExecuteNonQuery("update fsitems set path={0}+right(path,len(path)-{2}) , parentpath={0}+right(parentpath,len(parentpath)-{2}) where path like {1}+'/%'", newpath,dirpath,dirpath.Length);
 			}
-			return avartarPath;
+			return newpath;
 		}
 
 		public override string RenameFile(string filepath,string name)
@@ -314,13 +314,13 @@ namespace CustomFileProvider.AccessSample1
 
 			// calc new path			
 			string dir = GetFileDirectory(filepath);			
-			string avartarPath = Path.Combine(dir,name).Replace("\\","/");
+			string newpath = Path.Combine(dir,name).Replace("\\","/");
 			
 			using( EnterQuery() )
 			{
-				ExecuteNonQuery("update fsitems set path={0} where path={1}", avartarPath,filepath);
+				ExecuteNonQuery("update fsitems set path={0} where path={1}", newpath,filepath);
 			}
-			return avartarPath;
+			return newpath;
 		}
 
 		public override string MoveDirectory(string dirpath,string targetdir)
@@ -336,14 +336,14 @@ namespace CustomFileProvider.AccessSample1
 
 			// calc new path			
 			string dirname= Path.GetFileName(dirpath);			
-			string fileName = Path.Combine(targetdir,dirname).Replace("\\","/");
+			string newpath = Path.Combine(targetdir,dirname).Replace("\\","/");
 			
 			using( EnterQuery() )
 			{
-				ExecuteNonQuery("update fsitems set path={0} ,parentpath={2} where path={1}",fileName,dirpath,targetdir);
-				ExecuteNonQuery("update fsitems set path={0}+right(path,len(path)-{2}) , parentpath={0}+right(parentpath,len(parentpath)-{2}) where path like {1}+'/%'", fileName,dirpath,dirpath.Length);
+				ExecuteNonQuery("update fsitems set path={0} ,parentpath={2} where path={1}",newpath,dirpath,targetdir);
+				ExecuteNonQuery("update fsitems set path={0}+right(path,len(path)-{2}) , parentpath={0}+right(parentpath,len(parentpath)-{2}) where path like {1}+'/%'", newpath,dirpath,dirpath.Length);
 			}
-			return fileName;
+			return newpath;
 		}
 
 		public override string MoveFile(string filepath,string targetdir)
@@ -359,27 +359,27 @@ namespace CustomFileProvider.AccessSample1
 
 			// calc new path
 			string sourcedir = GetFileDirectory(filepath);			
-			string fileName = targetdir.TrimEnd('/') + "/" + GetFileName(filepath);
+			string newpath = targetdir.TrimEnd('/') + "/" + GetFileName(filepath);
 			
 			using( EnterQuery() )
 			{
-				ExecuteNonQuery("update fsitems set path={2} , parentpath={1} where path={0}", filepath,targetdir,fileName);
+				ExecuteNonQuery("update fsitems set path={2} , parentpath={1} where path={0}", filepath,targetdir,newpath);
 			}
-			return fileName;
+			return newpath;
 		}
 		
 		public override string CopyDirectory(string dirpath,string targetdir)
 		{
 			dirpath = CalcPath(VirtualRoot,dirpath);
 			targetdir = CalcPath(VirtualRoot,targetdir);
-			string fileName = Path.Combine(targetdir,Path.GetFileName(dirpath)).Replace("\\","/");
+			string newpath = Path.Combine(targetdir,Path.GetFileName(dirpath)).Replace("\\","/");
 		
 			using( EnterQuery() )
 			{
-				ExecuteNonQuery("insert into fsitems (path,isdir,parentpath) values ({0},1,{1})",fileName,targetdir);
-				ExecuteNonQuery("insert into fsitems (path,isdir,parentpath,createdt,filename,filesize,filedata) select {0}+right(path,len(path)-{2}),isdir,{0}+right(parentpath,len(parentpath)-{2}),createdt,filename,filesize,filedata from fsitems where path like {1}+'/%'", fileName,dirpath,dirpath.Length);
+				ExecuteNonQuery("insert into fsitems (path,isdir,parentpath) values ({0},1,{1})",newpath,targetdir);
+				ExecuteNonQuery("insert into fsitems (path,isdir,parentpath,createdt,filename,filesize,filedata) select {0}+right(path,len(path)-{2}),isdir,{0}+right(parentpath,len(parentpath)-{2}),createdt,filename,filesize,filedata from fsitems where path like {1}+'/%'", newpath,dirpath,dirpath.Length);
 			}
-			return fileName;
+			return newpath;
 		}
 	
 		public override string CopyFile(string filepath,string targetdir)
