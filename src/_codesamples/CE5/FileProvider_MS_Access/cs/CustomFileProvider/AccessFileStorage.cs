@@ -358,7 +358,6 @@ namespace CustomFileProvider.AccessSample1
 			targetdir = CalcPath(VirtualRoot,targetdir);
 
 			// calc new path
-			string sourcedir = GetFileDirectory(filepath);			
 			string newpath = targetdir.TrimEnd('/') + "/" + GetFileName(filepath);
 			
 			using( EnterQuery() )

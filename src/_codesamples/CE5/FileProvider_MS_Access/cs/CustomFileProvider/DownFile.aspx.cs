@@ -27,8 +27,8 @@ namespace CustomFileProvider.AccessSample1
 					{
 						if( !dr.Read() )
 							throw new HttpException(404," File Not Found ");
-						createdt = (DateTime)dr.GetDateTime(dr.GetOrdinal("createdt"));
-						filename = (string)dr.GetString(dr.GetOrdinal("filename"));
+						createdt = dr.GetDateTime(dr.GetOrdinal("createdt"));
+						filename = dr.GetString(dr.GetOrdinal("filename"));
 						filesize = dr.GetInt32(dr.GetOrdinal("filesize"));
 						filedata = (byte[])dr["filedata"];
 					}
