@@ -199,8 +199,8 @@ namespace CustomFileProvider.AccessSample1
 			{
 				if( dirpath!="/" )
 				{
-					int id0 = GetItemId(dirpath);
-					if( id0==0 )
+					int dirid = GetItemId(dirpath);
+					if( dirid==0 )
 						throw new Exception("path '"+dirpath+"' not found");
 				}
 				
@@ -236,8 +236,8 @@ namespace CustomFileProvider.AccessSample1
 			{
 				if( dirpath!="/" )
 				{
-					int id0 = GetItemId(dirpath);
-					if( id0==0 )
+					int dirid = GetItemId(dirpath);
+					if( dirid==0 )
 						throw new Exception("path '"+dirpath+"' not found");
 				}
 				
@@ -438,11 +438,11 @@ namespace CustomFileProvider.AccessSample1
 		private class Bytes {
 			public static string[] Strs;
 			static Bytes() {
-				string anum = "0123456789ABCDEF";
+				string hexdigits = "0123456789ABCDEF";
 				Strs = new string[256];
 				for (int i = 0; i < 16; i++) {
 					for (int j = 0; j < 16; j++) {
-						Strs[i + j * 16] = anum[j].ToString() + anum[i];
+						Strs[i + j * 16] = hexdigits[j].ToString() + hexdigits[i];
 					}
 				}
 			}
